@@ -26,3 +26,22 @@ public static class AndroidKeys
     public const int Insert = 124;
     public const int AppSwitch = 187;
 }
+
+/// <summary>The key codes the window names, taken from <see cref="AndroidKeys"/>.</summary>
+public enum AndroidKey
+{
+    Home = AndroidKeys.Home,
+    VolumeUp = AndroidKeys.VolumeUp,
+    VolumeDown = AndroidKeys.VolumeDown,
+    Power = AndroidKeys.Power,
+    V = AndroidKeys.LetterA + ('V' - 'A'),
+    AppSwitch = AndroidKeys.AppSwitch,
+}
+
+/// <summary>Android meta state flags.</summary>
+[Flags]
+public enum AndroidMeta
+{
+    MetaShiftOn = 0x1,
+    MetaCtrlOn = 0x1000,
+}
