@@ -41,7 +41,9 @@ public sealed unsafe class FrameStore : IDisposable
         lock (_lock)
         {
             if (_disposed) return;
-            (_back, _front) = (_front, _back);
+            var written = _back;
+            _back = _front;
+            _front = written;
             (_backBytes, _frontBytes) = (_frontBytes, _backBytes);
             _width = width;
             _height = height;

@@ -15,6 +15,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
+using ZenbeLix.Interop;
 
 namespace ZenbeLix.Core;
 
