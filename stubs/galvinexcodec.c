@@ -13,7 +13,7 @@
 typedef struct {
     AVCodecContext *ctx;
     AVPacket *packet;
-    AVFrame *frame;
+    AVFrame *frame, *next;
     struct SwsContext *sws;
 } gx_decoder;
 
@@ -27,10 +27,12 @@ void *gx_create(void)
     d->ctx = avcodec_alloc_context3(codec);
     d->packet = av_packet_alloc();
     d->frame = av_frame_alloc();
-    if (!d->ctx || !d->packet || !d->frame || avcodec_open2(d->ctx, codec, NULL) < 0) {
+    d->next = av_frame_alloc();
+    if (!d->ctx || !d->packet || !d->frame || !d->next || avcodec_open2(d->ctx, codec, NULL) < 0) {
         avcodec_free_context(&d->ctx);
         av_packet_free(&d->packet);
         av_frame_free(&d->frame);
+        av_frame_free(&d->next);
         free(d);
         return NULL;
     }
@@ -45,7 +47,12 @@ int gx_decode(gx_decoder *d, const uint8_t *data, int length)
     int r = avcodec_send_packet(d->ctx, d->packet);
     if (r < 0) return r;
     int got = 0;
-    while ((r = avcodec_receive_frame(d->ctx, d->frame)) == 0) got = 1;
+    /* A failed receive empties its frame, so pictures come out into next and move to frame. */
+    while ((r = avcodec_receive_frame(d->ctx, d->next)) == 0) {
+        av_frame_unref(d->frame);
+        av_frame_move_ref(d->frame, d->next);
+        got = 1;
+    }
     return got ? 1 : (r == AVERROR(EAGAIN) || r == AVERROR_EOF ? 0 : r);
 }
 
@@ -72,5 +79,6 @@ void gx_destroy(gx_decoder *d)
     avcodec_free_context(&d->ctx);
     av_packet_free(&d->packet);
     av_frame_free(&d->frame);
+    av_frame_free(&d->next);
     free(d);
 }
