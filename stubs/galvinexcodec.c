@@ -9,11 +9,12 @@
 #include <stdlib.h>
 #include <libavcodec/avcodec.h>
 #include <libswscale/swscale.h>
+#include <libavutil/imgutils.h>
 
 typedef struct {
     AVCodecContext *ctx;
     AVPacket *packet;
-    AVFrame *frame, *next;
+    AVFrame *frame, *next, *bgra;
     struct SwsContext *sws;
 } gx_decoder;
 
@@ -28,11 +29,13 @@ void *gx_create(void)
     d->packet = av_packet_alloc();
     d->frame = av_frame_alloc();
     d->next = av_frame_alloc();
-    if (!d->ctx || !d->packet || !d->frame || !d->next || avcodec_open2(d->ctx, codec, NULL) < 0) {
+    d->bgra = av_frame_alloc();
+    if (!d->ctx || !d->packet || !d->frame || !d->next || !d->bgra || avcodec_open2(d->ctx, codec, NULL) < 0) {
         avcodec_free_context(&d->ctx);
         av_packet_free(&d->packet);
         av_frame_free(&d->frame);
         av_frame_free(&d->next);
+        av_frame_free(&d->bgra);
         free(d);
         return NULL;
     }
@@ -68,9 +71,20 @@ int gx_copy_bgra(gx_decoder *d, uint8_t *dst, int stride, int height, int matrix
     if (!d->sws) return -1;
     const int *coefficients = sws_getCoefficients(matrix == 1 ? SWS_CS_ITU709 : SWS_CS_ITU601);
     sws_setColorspaceDetails(d->sws, coefficients, full_range, coefficients, 1, 0, 1 << 16, 1 << 16);
-    uint8_t *planes[4] = { dst, NULL, NULL, NULL };
-    int strides[4] = { stride, 0, 0, 0 };
-    return sws_scale(d->sws, (const uint8_t *const *)f->data, f->linesize, 0, f->height, planes, strides) == f->height ? 0 : -1;
+    /* The converter writes whole SIMD blocks past a row's end, so it writes into a padded picture
+     * that is then copied into dst row by row. */
+    AVFrame *out = d->bgra;
+    if (out->width != f->width || out->height != f->height) {
+        av_frame_unref(out);
+        out->format = AV_PIX_FMT_BGRA;
+        out->width = f->width;
+        out->height = f->height;
+        if (av_frame_get_buffer(out, 64) < 0) return -1;
+    }
+    if (sws_scale(d->sws, (const uint8_t *const *)f->data, f->linesize, 0, f->height, out->data, out->linesize) != f->height)
+        return -1;
+    av_image_copy_plane(dst, stride, out->data[0], out->linesize[0], f->width * 4, f->height);
+    return 0;
 }
 
 void gx_destroy(gx_decoder *d)
@@ -80,5 +94,6 @@ void gx_destroy(gx_decoder *d)
     av_packet_free(&d->packet);
     av_frame_free(&d->frame);
     av_frame_free(&d->next);
+    av_frame_free(&d->bgra);
     free(d);
 }
