@@ -45,9 +45,12 @@ static class Phone
 
     public static Adb Adb => new(Path.Combine(Stubs, "adb"));
 
-    /// <summary>A fresh phone: no Wi-Fi, not away, empty logs.</summary>
+    static ConnectionManager? _last;
+
+    /// <summary>A fresh phone: no Wi-Fi, not away, empty logs, and no loop that a failed test left running.</summary>
     public static void Reset()
     {
+        _last?.StopAsync().GetAwaiter().GetResult();
         if (Directory.Exists(State)) Directory.Delete(State, true);
         Directory.CreateDirectory(State);
     }
@@ -69,16 +72,16 @@ static class Phone
         }
     }
 
-    /// <summary>The program's connection loop, running until the first session streams.</summary>
+    /// <summary>The program's connection loop, running until the first session shows a frame.</summary>
     public static async Task<(ConnectionManager Manager, ScrcpySession Session)> ConnectAsync(Settings? settings = null)
     {
         Reset();
-        var manager = new ConnectionManager(Adb, settings ?? new Settings(), () => 1032);
+        var manager = _last = new ConnectionManager(Adb, settings ?? new Settings(), () => 1032);
         var started = new TaskCompletionSource<ScrcpySession>(TaskCreationOptions.RunContinuationsAsynchronously);
         manager.SessionStarted += s => started.TrySetResult(s);
         manager.Start();
         var session = await started.Task.WaitAsync(TimeSpan.FromSeconds(30));
-        await Until(() => manager.Status.Phase == LinkPhase.Streaming, "streaming");
+        await Until(() => manager.Status.Phase == LinkPhase.Streaming && session.FrameCount > 0, "streaming");
         return (manager, session);
     }
 }
