@@ -90,6 +90,7 @@ public sealed partial class ConnectionManager
         Set(new LinkStatus(LinkPhase.Connecting, device.Serial, device.IsTcp, ViaInternet: internet));
         await SetClipboardNotesAsync(device.Serial, hide: true, timeoutMs: 5000).ConfigureAwait(false);
         ScrcpySession session;
+        _restartRequested = false;
         try
         {
             session = await ScrcpySession.StartAsync(_adb, BuildOptions(device, quietServer ?? plainServer), ct).ConfigureAwait(false);

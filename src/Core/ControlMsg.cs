@@ -21,7 +21,7 @@ public static class ControlMsg
     const byte TypeSetDisplayPower = 10;
     const byte TypeRotateDevice = 11;
     const byte TypeResetVideo = 17;
-    const byte TypeScanFile = 18;
+    const byte TypeScanFile = 22;
 
     // Key and motion actions as Android numbers them.
     public const int ActionDown = 0;

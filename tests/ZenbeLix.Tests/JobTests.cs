@@ -138,6 +138,26 @@ public class JobTests
     }
 
     [Fact]
+    public async Task Restart_asked_while_the_phone_is_away_leaves_the_next_session_running()
+    {
+        Phone.Reset();
+        Phone.Write("away", "");
+        var manager = Phone.Manager();
+        var started = new TaskCompletionSource<ScrcpySession>(TaskCreationOptions.RunContinuationsAsynchronously);
+        manager.SessionStarted += s => started.TrySetResult(s);
+        manager.Start();
+        await Phone.Until(() => manager.Status.Phase == LinkPhase.NoDevice, "no device");
+        manager.RestartSession();
+        File.Delete(Path.Combine(Phone.State, "away"));
+        var session = await started.Task.WaitAsync(TimeSpan.FromSeconds(30));
+        await Phone.Until(() => session.FrameCount > 0, "frames");
+        await Task.Delay(1500);
+        Assert.False(session.Completion.IsCompleted);
+        Assert.Equal(LinkPhase.Streaming, manager.Status.Phase);
+        await manager.StopAsync();
+    }
+
+    [Fact]
     public async Task Phone_sound_plays_through_openal()
     {
         var (manager, session) = await Phone.ConnectAsync(new Settings { PhoneAudio = true });

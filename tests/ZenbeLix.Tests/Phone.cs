@@ -72,11 +72,14 @@ static class Phone
         }
     }
 
+    /// <summary>The program's connection loop, stopped by the next Reset.</summary>
+    public static ConnectionManager Manager(Settings? settings = null) => _last = new ConnectionManager(Adb, settings ?? new Settings(), () => 1032);
+
     /// <summary>The program's connection loop, running until the first session shows a frame.</summary>
     public static async Task<(ConnectionManager Manager, ScrcpySession Session)> ConnectAsync(Settings? settings = null)
     {
         Reset();
-        var manager = _last = new ConnectionManager(Adb, settings ?? new Settings(), () => 1032);
+        var manager = Manager(settings);
         var started = new TaskCompletionSource<ScrcpySession>(TaskCreationOptions.RunContinuationsAsynchronously);
         manager.SessionStarted += s => started.TrySetResult(s);
         manager.Start();

@@ -24,6 +24,7 @@ public class RuleTests
         Assert.Equal(Convert.FromHexString("09" + "0000000000000007" + "01" + "00000002" + "D096"), ControlMsg.SetClipboard(7, "Ж", true));
         Assert.Equal(Convert.FromHexString("01" + "00000002" + "6869"), ControlMsg.InjectText("hi"));
         Assert.Equal(Convert.FromHexString("0A01"), ControlMsg.SetDisplayPower(true));
+        Assert.Equal(Convert.FromHexString("16" + "00000002" + "2F61"), ControlMsg.ScanFile("/a"));
     }
 
     [Fact]
