@@ -123,6 +123,38 @@ public class JobTests
     }
 
     [Fact]
+    public async Task Pulling_the_cable_after_wifi_was_switched_on_moves_the_picture_to_wifi()
+    {
+        var (manager, first) = await Phone.ConnectAsync();
+        var next = new TaskCompletionSource<ScrcpySession>(TaskCreationOptions.RunContinuationsAsynchronously);
+        manager.SessionStarted += s => next.TrySetResult(s);
+        Assert.True((await manager.EnableWifiAsync()).ok);
+        Phone.Write("unplugged", "");
+        var session = await next.Task.WaitAsync(TimeSpan.FromSeconds(30));
+        Assert.True(first.Completion.IsCompleted);
+        Assert.Equal("127.0.0.1:5555", session.Serial);
+        await Phone.Until(() => manager.Status is { Phase: LinkPhase.Streaming, ViaWifi: true } && session.FrameCount > 0, "streaming over Wi-Fi");
+        await manager.StopAsync();
+    }
+
+    [Fact]
+    public async Task Phone_is_found_through_tailscale_and_streams_at_internet_quality()
+    {
+        Environment.SetEnvironmentVariable("GALVINEX_PHONE_IP", "100.101.102.103");
+        try
+        {
+            var settings = new Settings { WifiAddress = "127.0.0.2:5555" };
+            var (manager, session) = await Phone.ConnectAsync(settings, "tcpip", "unplugged");
+            Assert.Equal("100.101.102.103:5555", session.Serial);
+            Assert.Equal("100.101.102.103:5555", Settings.Load(AppPaths.SettingsFile).TailnetAddress);
+            Assert.True(manager.Status.ViaInternet);
+            Assert.Contains("video_bit_rate=2000000 max_size=1032 max_fps=30", Phone.Read("adb.log"));
+            await manager.StopAsync();
+        }
+        finally { Environment.SetEnvironmentVariable("GALVINEX_PHONE_IP", null); }
+    }
+
+    [Fact]
     public async Task Phone_going_away_is_reported_and_reconnected()
     {
         var (manager, first) = await Phone.ConnectAsync();
@@ -199,6 +231,25 @@ public class JobTests
         await Phone.Until(() => mic.State.Phase == MicPhase.Off, "mic off");
         lock (phases) Assert.Equal([MicPhase.Starting, MicPhase.On, MicPhase.Off], phases.Distinct());
         await mic.StopAsync();
+    }
+
+    [Fact]
+    public async Task Phone_microphone_comes_through_the_mic_app_over_wifi()
+    {
+        Phone.Reset();
+        File.Delete(Phone.Wave);
+        using var app = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(Path.Combine(Phone.Stubs, "galvinex-mic")) { RedirectStandardOutput = true })!;
+        try
+        {
+            await app.StandardOutput.ReadLineAsync();
+            var mic = new MicManager(Phone.Adb, new Settings { MicOutput = MicManager.OutputSpeakers });
+            mic.Enable();
+            await Phone.Until(() => mic.State.Phase == MicPhase.On, "mic on: " + mic.State.Detail);
+            Assert.Equal("Wi-Fi", mic.State.Via);
+            await Phone.Until(() => Sound(Phone.Wave), "mic sound");
+            await mic.StopAsync();
+        }
+        finally { app.Kill(); }
     }
 
     [Fact]

@@ -28,6 +28,7 @@ static class Phone
         foreach (var (name, value) in new[] {
             ("GALVINEX_ADB", Path.Combine(Stubs, "adb")), ("GALVINEX_SERVER", Path.Combine(Stubs, "scrcpy-server")),
             ("GALVINEX_DATA_DIR", Path.Combine(Dir, "data")), ("GALVINEX_PHONE_DIR", State),
+            ("GALVINEX_TAILSCALE", Path.Combine(Stubs, "tailscale")), ("GALVINEX_MIC_DISCOVERY", "127.0.0.1:27183"),
             ("GALVINEX_LANG", "en"), ("ALSOFT_CONF", Path.Combine(Dir, "alsoft.conf")) })
         {
             Environment.SetEnvironmentVariable(name, value);
@@ -75,10 +76,11 @@ static class Phone
     /// <summary>The program's connection loop, stopped by the next Reset.</summary>
     public static ConnectionManager Manager(Settings? settings = null) => _last = new ConnectionManager(Adb, settings ?? new Settings(), () => 1032);
 
-    /// <summary>The program's connection loop, running until the first session shows a frame.</summary>
-    public static async Task<(ConnectionManager Manager, ScrcpySession Session)> ConnectAsync(Settings? settings = null)
+    /// <summary>The program's connection loop, running until the first session shows a frame; the phone's state files are made first.</summary>
+    public static async Task<(ConnectionManager Manager, ScrcpySession Session)> ConnectAsync(Settings? settings = null, params string[] state)
     {
         Reset();
+        foreach (var name in state) Write(name, "");
         var manager = Manager(settings);
         var started = new TaskCompletionSource<ScrcpySession>(TaskCreationOptions.RunContinuationsAsynchronously);
         manager.SessionStarted += s => started.TrySetResult(s);
