@@ -146,7 +146,7 @@ public sealed class ScrcpySession : IAsyncDisposable
     /// </summary>
     public event Action<int, int>? VideoSizeChanged;
     /// <summary>
-    /// Звук телефона не пошёл; в аргументе — причина. Сеанс живёт без звука.
+    /// Звук телефона не пошёл или прервался; в аргументе — причина. Сеанс живёт без звука.
     /// </summary>
     public event Action<string>? AudioFailed;
 
@@ -351,9 +351,14 @@ public sealed class ScrcpySession : IAsyncDisposable
         }
         catch (Exception ex)
         {
-            // After Close the socket is shut on purpose, so the resulting error is logged only
-            // while the session is still open.
-            if (Volatile.Read(ref _closed) == 0) Log.Warn(Lang.T("Звук прервался: ", "Sound interrupted: ") + ex.Message);
+            // After Close the socket is shut on purpose, so the resulting error is logged and
+            // reported only while the session is still open.
+            if (Volatile.Read(ref _closed) == 0)
+            {
+                AudioProblem = Lang.T("Звук прервался: ", "Sound interrupted: ") + ex.Message;
+                Log.Warn(AudioProblem);
+                AudioFailed?.Invoke(AudioProblem);
+            }
         }
         finally
         {

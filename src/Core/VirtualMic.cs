@@ -64,7 +64,7 @@ public static class VirtualMic
     /// <summary>
     ///     Downloads the driver and runs its installer as the administrator - and waits for Windows to show the device.
     ///     <paramref name="progress" /> gets short user-facing steps; the returned text is the whole outcome, in one place
-    ///     for the button and the log.
+    ///     for the button and the log. A cancelled <paramref name="ct" /> throws instead.
     /// </summary>
     public static async Task<ValueTuple<bool, string>> InstallAsync(Action<string> progress, CancellationToken ct)
     {
@@ -172,6 +172,10 @@ public static class VirtualMic
             return (false, Lang.T(
                 "Установка закончилась, но устройство пока не видно. Перезагрузите компьютер и снова включите микрофон",
                 "The installation finished but the device is not visible yet. Restart the computer and switch the microphone on again"));
+        }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested)
+        {
+            throw;
         }
         catch (OperationCanceledException)
         {
