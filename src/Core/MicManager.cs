@@ -580,7 +580,7 @@ public sealed class MicSession : IMicSession, IAsyncDisposable
         // Видео и управление не нужны — лишние потоки только мешают.
         _serverProcess = _adb.StartLongRunning(OnServerLine,
             "-s", _serial, "shell", "CLASSPATH=" + DeviceJarPath, "app_process", "/",
-            "com.genymobile.scrcpy.Server", "5.0.1", "scid=" + scid.ToString("x8"),
+            "com.genymobile.scrcpy.Server", AppPaths.ServerVersion, "scid=" + scid.ToString("x8"),
             "log_level=info", "video=false", "control=false", "audio=true",
             "audio_source=" + _source, "audio_codec=raw", "tunnel_forward=true");
 

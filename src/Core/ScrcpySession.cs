@@ -220,7 +220,7 @@ public sealed class ScrcpySession : IAsyncDisposable
         {
             "-s", serial, "shell",
             "CLASSPATH=/data/local/tmp/scrcpy-server.jar",
-            "app_process", "/", "com.genymobile.scrcpy.Server", "5.0.1",
+            "app_process", "/", "com.genymobile.scrcpy.Server", AppPaths.ServerVersion,
             "scid=" + scid.ToString("x8"),
             "log_level=info",
             // Звук телефона — только по запросу.

@@ -89,7 +89,7 @@ internal sealed class MicSignal
         }
         // Assumes 48 kHz and 4 bytes per frame, so 19200 bytes count as 100 ms. Integer division
         // makes buffers under 192 bytes count as 0 ms.
-        int ms = samples.Length * 1000 / (48_000 * 4);
+        int ms = samples.Length * 1000 / AudioPlayer.BytesPerSecond;
         ReceivedMs += ms;
         // The level falls by at most 20% per buffer, so 0.5 decays to 0.4 when the new peak is
         // lower.

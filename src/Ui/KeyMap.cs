@@ -4,6 +4,7 @@
  * range, and modifiers from OR-ed flags. A code of 0 means there is no mapping.
  */
 using Avalonia.Input;
+using ZenbeLix.Core;
 
 namespace ZenbeLix.Ui;
 
@@ -18,20 +19,20 @@ public static class KeyMap
         // Keys outside the table yield 0 and false.
         androidKey = key switch
         {
-            Key.Enter => 66,
-            Key.Back => 67,
-            Key.Delete => 112,
-            Key.Tab => 61,
-            Key.Escape => 4,
-            Key.Left => 21,
-            Key.Right => 22,
-            Key.Up => 19,
-            Key.Down => 20,
-            Key.Home => 122,
-            Key.End => 123,
-            Key.PageUp => 92,
-            Key.PageDown => 93,
-            Key.Insert => 124,
+            Key.Enter => AndroidKeys.Enter,
+            Key.Back => AndroidKeys.Backspace,
+            Key.Delete => AndroidKeys.ForwardDelete,
+            Key.Tab => AndroidKeys.Tab,
+            Key.Escape => AndroidKeys.Back,
+            Key.Left => AndroidKeys.DpadLeft,
+            Key.Right => AndroidKeys.DpadRight,
+            Key.Up => AndroidKeys.DpadUp,
+            Key.Down => AndroidKeys.DpadDown,
+            Key.Home => AndroidKeys.MoveHome,
+            Key.End => AndroidKeys.MoveEnd,
+            Key.PageUp => AndroidKeys.PageUp,
+            Key.PageDown => AndroidKeys.PageDown,
+            Key.Insert => AndroidKeys.Insert,
             _ => 0
         };
         return androidKey != 0;
@@ -46,11 +47,11 @@ public static class KeyMap
         // for example None. Physical C gives 29 + 2 = 31, and Digit5 gives 7 + 5 = 12. The
         // subtraction assumes A to Z and 0 to 9 are consecutive in each enum.
         if (physical >= PhysicalKey.A && physical <= PhysicalKey.Z)
-            androidKey = 29 + (physical - PhysicalKey.A); // KEYCODE_A = 29
+            androidKey = AndroidKeys.LetterA + (physical - PhysicalKey.A);
         else if (physical >= PhysicalKey.Digit0 && physical <= PhysicalKey.Digit9)
-            androidKey = 7 + (physical - PhysicalKey.Digit0);               // KEYCODE_0 = 7
-        else if (key >= Key.A && key <= Key.Z) androidKey = 29 + (key - Key.A);
-        else if (key >= Key.D0 && key <= Key.D9) androidKey = 7 + (key - Key.D0);
+            androidKey = AndroidKeys.Digit0 + (physical - PhysicalKey.Digit0);
+        else if (key >= Key.A && key <= Key.Z) androidKey = AndroidKeys.LetterA + (key - Key.A);
+        else if (key >= Key.D0 && key <= Key.D9) androidKey = AndroidKeys.Digit0 + (key - Key.D0);
         return androidKey != 0;
     }
 

@@ -1867,7 +1867,7 @@ public sealed class MainWindow : Window
         // file exists.
         items.Add(Action(Strings.MenuShots, () => { OpenInShell(AppPaths.EnsureScreenshotDir(out _), createFolder: true); }));
         items.Add(Action(Strings.MenuLog, () => OpenInShell(AppPaths.LogFile, createFolder: false)));
-        items.Add(new MenuItem { Header = $"ZenbeLix {Program.Version} · scrcpy 5.0.1", IsEnabled = false });
+        items.Add(new MenuItem { Header = $"ZenbeLix {Program.Version} · scrcpy {AppPaths.ServerVersion}", IsEnabled = false });
         foreach (object item in items) menu.Items.Add(item);
 
         menu.Closed += (_, _) =>
