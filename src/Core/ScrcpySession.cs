@@ -297,9 +297,9 @@ public sealed class ScrcpySession : IAsyncDisposable
             var stream = _audioClient!.GetStream();
             // One 12-byte buffer serves first for the 4-byte codec id and then for every packet
             // header.
-            byte[] codec = new byte[12];
-            ReadExact(stream, codec, 4);
-            uint id = System.Buffers.Binary.BinaryPrimitives.ReadUInt32BigEndian(codec);
+            byte[] header = new byte[12];
+            ReadExact(stream, header, 4);
+            uint id = System.Buffers.Binary.BinaryPrimitives.ReadUInt32BigEndian(header);
             // An unexpected codec only turns audio off; the method returns without Close, and
             // video and control keep running.
             if (id != CodecRawAudio)
@@ -322,8 +322,8 @@ public sealed class ScrcpySession : IAsyncDisposable
 
             while (true)
             {
-                ReadExact(stream, codec, 12);
-                int size = System.Buffers.Binary.BinaryPrimitives.ReadInt32BigEndian(codec.AsSpan(8));
+                ReadExact(stream, header, 12);
+                int size = System.Buffers.Binary.BinaryPrimitives.ReadInt32BigEndian(header.AsSpan(8));
                 // Sizes above 1 MiB or negative throw, which ends only the audio thread through
                 // the catch below.
                 if (size < 0 || size > 1024 * 1024) throw new System.IO.IOException(Lang.T("неверный размер пакета звука: ", "wrong sound packet size: ") + size);
@@ -507,35 +507,35 @@ public sealed class ScrcpySession : IAsyncDisposable
     {
         // An 8-byte scratch buffer holds the type byte and then the largest fixed field, the
         // 8-byte sequence.
-        var one = new byte[8];
-        ReadExact(stream, one, 1);
-        switch (one[0])
+        var scratch = new byte[8];
+        ReadExact(stream, scratch, 1);
+        switch (scratch[0])
         {
             case DeviceMsg.ClipboardText:
                 // Clipboard text is a 4-byte big-endian length of at most 256 KiB, followed by
                 // UTF-8 bytes.
-                ReadExact(stream, one, 4);
-                int len = System.Buffers.Binary.BinaryPrimitives.ReadInt32BigEndian(one);
+                ReadExact(stream, scratch, 4);
+                int len = System.Buffers.Binary.BinaryPrimitives.ReadInt32BigEndian(scratch);
                 if (len is < 0 or > 256 * 1024) throw new System.IO.IOException(Lang.T("неверная длина текста буфера", "wrong clipboard text length"));
                 var text = new byte[len];
                 ReadExact(stream, text, len);
                 return (DeviceMsg.ClipboardText, Encoding.UTF8.GetString(text), 0);
             case DeviceMsg.AckClipboard:
                 // The acknowledgement carries an 8-byte big-endian sequence number.
-                ReadExact(stream, one, 8);
-                return (DeviceMsg.AckClipboard, null, System.Buffers.Binary.BinaryPrimitives.ReadInt64BigEndian(one));
+                ReadExact(stream, scratch, 8);
+                return (DeviceMsg.AckClipboard, null, System.Buffers.Binary.BinaryPrimitives.ReadInt64BigEndian(scratch));
             case DeviceMsg.UhidOutput:
-                ReadExact(stream, one, 4);
+                ReadExact(stream, scratch, 4);
                 // Of the 4 bytes read, only the last two are used, as the payload length; the
                 // payload is read so the next message starts at the right byte.
-                int datalen = System.Buffers.Binary.BinaryPrimitives.ReadUInt16BigEndian(one.AsSpan(2));
+                int datalen = System.Buffers.Binary.BinaryPrimitives.ReadUInt16BigEndian(scratch.AsSpan(2));
                 var data = new byte[datalen];
                 ReadExact(stream, data, datalen);
                 return (DeviceMsg.UhidOutput, null, 0); // данные UHID читаются и пропускаются
             default:
                 // An unknown type cannot be skipped because its length is unknown, so it throws
                 // and ControlReadLoop closes the session.
-                throw new System.IO.IOException(Lang.T("неизвестное сообщение телефона: ", "unknown message from the phone: ") + one[0]);
+                throw new System.IO.IOException(Lang.T("неизвестное сообщение телефона: ", "unknown message from the phone: ") + scratch[0]);
         }
     }
 
@@ -569,7 +569,7 @@ public sealed class ScrcpySession : IAsyncDisposable
         {
             // The raw Socket is kept for Available, which shows how many bytes are already waiting
             // without reading them.
-            var control = _videoClient!.Client;
+            var socket = _videoClient!.Client;
             var stream = _videoClient.GetStream();
             byte[] meta = new byte[12];
 
@@ -667,7 +667,7 @@ public sealed class ScrcpySession : IAsyncDisposable
                 Interlocked.Increment(ref _frameCount);
 
                 // Не показываем кадр, если за ним уже пришёл следующий, — но не дольше 80 мс без показа.
-                if (control.Available >= 12 && timer.ElapsedMilliseconds < 80)
+                if (socket.Available >= 12 && timer.ElapsedMilliseconds < 80)
                     continue;
 
                 int w = decoder.Width, h = decoder.Height;

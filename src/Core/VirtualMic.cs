@@ -121,10 +121,10 @@ public static class VirtualMic
             int exit;
             try
             {
-                ProcessStartInfo started;
+                ProcessStartInfo startInfo;
                 if (!OperatingSystem.IsWindows())
                 {
-                    started = new ProcessStartInfo("/bin/sh", new[] { setup, "-i", "-h" })
+                    startInfo = new ProcessStartInfo("/bin/sh", new[] { setup, "-i", "-h" })
                     {
                         WorkingDirectory = Path.GetDirectoryName(setup)
                     };
@@ -132,7 +132,7 @@ public static class VirtualMic
                 else
                 {
                     // "runas" is the elevation prompt; the setup runs quietly.
-                    started = new ProcessStartInfo(setup)
+                    startInfo = new ProcessStartInfo(setup)
                     {
                         UseShellExecute = true,
                         Verb = "runas",
@@ -141,7 +141,7 @@ public static class VirtualMic
                     };
                 }
 
-                using var process = Process.Start(started) ?? throw new InvalidOperationException(Lang.T("установка не запустилась", "the setup did not start"));
+                using var process = Process.Start(startInfo) ?? throw new InvalidOperationException(Lang.T("установка не запустилась", "the setup did not start"));
                 using var limit = CancellationTokenSource.CreateLinkedTokenSource(ct);
                 limit.CancelAfter(TimeSpan.FromMinutes(10));
                 await process.WaitForExitAsync(limit.Token).ConfigureAwait(false);
@@ -272,18 +272,18 @@ public static class VirtualMic
             .OrderBy(f => f.Length).ToList();
         if (setups.Count == 0) return null;
 
-        var ran = RuntimeInformation.OSArchitecture switch
+        var chosen = RuntimeInformation.OSArchitecture switch
         {
             Architecture.X64 => setups.FirstOrDefault(f => Has(f, "x64") || Has(f, "amd64")),
             Architecture.Arm64 => setups.FirstOrDefault(f => Has(f, "arm64")),
             _ => setups.FirstOrDefault(f => !Has(f, "x64") && !Has(f, "arm") && !Has(f, "amd64"))
         };
 
-        if (ran == null && RuntimeInformation.OSArchitecture == Architecture.Arm64)
-            ran = setups.FirstOrDefault(f =>
+        if (chosen == null && RuntimeInformation.OSArchitecture == Architecture.Arm64)
+            chosen = setups.FirstOrDefault(f =>
                 Has(f, "x64")); // Windows 11 on ARM runs the other program fine; only when there is no ARM one
 
-        return ran;
+        return chosen;
     }
 
     internal static bool Has(string file, string part) =>

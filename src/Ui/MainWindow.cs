@@ -609,12 +609,12 @@ public sealed class MainWindow : Window
         // Через интернет — своё пояснение про качество и звук.
         if (Tailnet.IsTailnetAddress(session.Serial))
         {
-            // Despite its name, hq is true when quality is anything but "high". Audio on and hq
-            // picks ToastInternetNoSound, audio on and high picks ToastInternetOnlyNoSound, audio
-            // off and hq picks ToastInternet, and audio off with high shows nothing.
-            bool hq = _settings.Quality != "high";
-            string? note = _settings.PhoneAudio ? hq ? Strings.ToastInternetNoSound : Strings.ToastInternetOnlyNoSound
-                : hq ? Strings.ToastInternet : null;
+            // simpler is true when quality is anything but "high". Audio on and simpler picks
+            // ToastInternetNoSound, audio on and high picks ToastInternetOnlyNoSound, audio off and
+            // simpler picks ToastInternet, and audio off with high shows nothing.
+            bool simpler = _settings.Quality != "high";
+            string? note = _settings.PhoneAudio ? simpler ? Strings.ToastInternetNoSound : Strings.ToastInternetOnlyNoSound
+                : simpler ? Strings.ToastInternet : null;
             if (note is not null) Dispatcher.UIThread.Post(() => ShowToast(note, 8));
         }
         else
@@ -1286,12 +1286,12 @@ public sealed class MainWindow : Window
                     PasteFromComputer();
                     return;
                 }
-                if (KeyMap.TryLetterOrDigit(e.Key, e.PhysicalKey, out int pc))
+                if (KeyMap.TryLetterOrDigit(e.Key, e.PhysicalKey, out int androidKey))
                 {
                     e.Handled = true;
                     int meta = (int)AndroidMeta.MetaCtrlOn
                                | (mods.HasFlag(KeyModifiers.Shift) ? (int)AndroidMeta.MetaShiftOn : 0);
-                    KeyDownToPhone(e.Key, pc, meta);
+                    KeyDownToPhone(e.Key, androidKey, meta);
                     return;
                 }
             }
