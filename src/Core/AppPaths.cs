@@ -170,19 +170,19 @@ public static class AppPaths
         // Unlike FindBeside, the override is returned without checking that the file exists.
         var overridden = Environment.GetEnvironmentVariable("GALVINEX_ADB");
         if (!string.IsNullOrWhiteSpace(overridden)) return overridden;
-        var names = RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? new[] { "adb.exe" } : new[] { "adb" };
+        var name = RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? "adb.exe" : "adb";
         // Checked in order: an adb subfolder beside the program, the same subfolder in a macOS
         // bundle's Resources, then the program folder itself.
         var candidates = new[]
         {
-            Path.Combine(AppDir, "adb", names[0]),
-            Path.Combine(AppDir, "..", "Resources", "adb", names[0]),
-            Path.Combine(AppDir, names[0]),
+            Path.Combine(AppDir, "adb", name),
+            Path.Combine(AppDir, "..", "Resources", "adb", name),
+            Path.Combine(AppDir, name),
         };
         foreach (var candidate in candidates)
             if (File.Exists(candidate)) return Path.GetFullPath(candidate);
         // A bare name leaves the lookup to the system's PATH search.
-        return names[0];
+        return name;
     }
 
     /// <summary>

@@ -221,10 +221,9 @@ public sealed partial class AudioPlayer : IDisposable
             Release();
             throw new InvalidOperationException(Lang.T("звуковое устройство компьютера не открылось", "the computer’s sound device did not open"));
         }
-        var gensError = 0;
         uint generated = 0;
         alGenSources(1, &generated);
-        gensError = alGetError();
+        var gensError = alGetError();
         // источник с номером ноль — тоже отказ
         if (gensError != 0 || generated == 0)
         {

@@ -310,7 +310,6 @@ public sealed class MicManager
                     await wake.WaitAsync(ct).ConfigureAwait(false);
                     _restart = true;
                 }
-                output = null;
             }
             catch (OperationCanceledException) when (ct.IsCancellationRequested)
             {
@@ -350,7 +349,7 @@ public sealed class MicManager
         if (!bluetoothOnly)
             connection = await MicAppLink.FindWifiAsync(timeoutMs: 1500, ct).ConfigureAwait(false);
         // Bluetooth — в режиме только Bluetooth и запасным путём на Windows.
-        if (connection == null && (bluetoothOnly || System.OperatingSystem.IsWindows()))
+        if (connection == null && (bluetoothOnly || OperatingSystem.IsWindows()))
             (connection, problem) = await MicAppLink.FindBluetoothAsync(ct).ConfigureAwait(false);
         // Nothing found by any allowed route.
         if (connection == null)

@@ -243,10 +243,9 @@ public sealed class ScrcpySession : IAsyncDisposable
 
         // Сокеты подключаются по порядку: видео, звук (если его просили), управление.
         // Первый байт на видеосокете показывает, что сервер готов.
-        TcpClient first = await ConnectFirstSocketAsync(ct).ConfigureAwait(false);
         // The socket already confirmed by a byte is the video socket; the connect order must match
         // the order the helper expects: video, audio, control.
-        _videoClient = first;
+        _videoClient = await ConnectFirstSocketAsync(ct).ConfigureAwait(false);
         // No audio socket is opened when audio=false was passed, so the helper then expects only
         // video and control.
         if (_options.Audio)
@@ -414,7 +413,6 @@ public sealed class ScrcpySession : IAsyncDisposable
             }
             client?.Dispose();
             await Task.Delay(100, ct).ConfigureAwait(false);
-            client = null;
         }
         throw new SessionException(ExplainServerFailure(), JoinServerLines());
     }
@@ -685,7 +683,7 @@ public sealed class ScrcpySession : IAsyncDisposable
                 {
                     // Example: 1080x2400 has a smaller side of 1080, above 576, so 1; 720x576
                     // gives 0.
-                    fullRange = System.Math.Min(w, h) > 576 ? 1 : 0;
+                    fullRange = Math.Min(w, h) > 576 ? 1 : 0;
                 }
 
                 // Rows are w*4 bytes wide. The black check, publishing and timer restart only

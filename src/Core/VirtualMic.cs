@@ -66,7 +66,7 @@ public static class VirtualMic
     ///     <paramref name="progress" /> gets short user-facing steps; the returned text is the whole outcome, in one place
     ///     for the button and the log. A cancelled <paramref name="ct" /> throws instead.
     /// </summary>
-    public static async Task<ValueTuple<bool, string>> InstallAsync(Action<string> progress, CancellationToken ct)
+    public static async Task<(bool, string)> InstallAsync(Action<string> progress, CancellationToken ct)
     {
         if (!CanInstallHere)
         {

@@ -49,7 +49,7 @@ public static class Icons
         // Closing after the last tooth joins it back to tooth 0. The second subpath, two half arcs
         // of radius 2.8 from (12, 9.2) to (12, 14.8) and back, draws the centre ring.
         sb.Append("Z ");
-        sb.Append(FormattableString.Invariant($"M{12.0} {9.2} A{2.8} {2.8} 0 1 0 {12.0} {14.8} A{2.8} {2.8} 0 1 0 {12.0} {9.2} Z"));
+        sb.Append("M12 9.2 A2.8 2.8 0 1 0 12 14.8 A2.8 2.8 0 1 0 12 9.2 Z");
         return Geometry.Parse(sb.ToString());
     }
 

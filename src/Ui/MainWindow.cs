@@ -1807,18 +1807,16 @@ public sealed class MainWindow : Window
         // The Wi-Fi address wins over the TailnetAddress. The header shows only the part before
         // the first colon, so "host:port" appears as "host".
         string? remoteTarget = _settings.WifiAddress ?? _settings.TailnetAddress;
-        var wifi = Action(remoteTarget is null ? Strings.MenuWifi : Strings.MenuWifi + ": "
+        items.Add(Action(remoteTarget is null ? Strings.MenuWifi : Strings.MenuWifi + ": "
             + remoteTarget.Split(':')[0], async () =>
         {
             ShowToast(Strings.ToastWifiWorking, 20);
             var (_, message) = await _manager.EnableWifiAsync();
             ShowToast(message, 6);
-        });
-        items.Add(wifi);
+        }));
         if (remoteTarget is not null)
         {
-            var forget = Action(Strings.MenuWifiForget, async () => await _manager.ForgetWifiAsync());
-            items.Add(forget);
+            items.Add(Action(Strings.MenuWifiForget, async () => await _manager.ForgetWifiAsync()));
         }
 
         var quality = new MenuItem { Header = Strings.MenuQuality };
